@@ -1,0 +1,11 @@
+namespace Ixdano.Services;
+
+/// <summary>
+/// How a model download is packaged.
+/// </summary>
+public enum ModelPackage
+{
+    File,
+    Zip,
+    TarBzip2
+}

@@ -1,0 +1,6 @@
+using Ixdano.Core;
+
+namespace Ixdano.Services;
+
+/// <summary>A saved conversation with its recording and rendered markdown.</summary>
+public sealed record SavedConversation(string Path, string Title, DateTimeOffset StartedAt, RecordingResult Recording, string Markdown, string? Fingerprint, string NotesMarkdown);

@@ -1,0 +1,13 @@
+using Ixdano.Core;
+
+namespace Ixdano.Services;
+
+/// <summary>
+/// Compared by value across all five fields; Error defaults to null.
+/// </summary>
+public sealed record TranslationUpdate(
+    Guid TurnId,
+    string SourceText,
+    string Text,
+    TranslationStatus Status,
+    string? Error = null);

@@ -1,0 +1,17 @@
+/*
+ * Bundles a finished recording's time span, captions, any error and optional translations;
+ * HasErrors is true only when Error is set.
+ */
+namespace Ixdano.Core;
+
+public sealed record RecordingResult(
+    DateTimeOffset StartedAt,
+    DateTimeOffset EndedAt,
+    IReadOnlyList<CaptionUpdate> Captions,
+    Exception? Error,
+    IReadOnlyList<CaptionTranslation>? Translations = default)
+{
+    public bool HasErrors => Error is not null;
+}
+
+public sealed record CaptionTranslation(Guid TurnId, string SourceText, string Text, string TargetLanguage);

@@ -1,0 +1,25 @@
+using System.Security.Cryptography;
+using System.Text;
+
+namespace Ixdano.Licensing;
+
+/// <summary>Local, versioned DPAPI storage for the opaque installation handle and verified receipt.</summary>
+public sealed class DpapiLicenseStorage : ILicenseStorage
+{
+    /// <summary>
+    /// Fixed entropy ties the protected data to this purpose; changing it makes existing files
+    /// unreadable.
+    /// </summary>
+    private static readonly byte[] Entropy =
+        Encoding.UTF8.GetBytes("com.ixdano.windows:licensing:installation-v1");
+    private readonly string path;
+    private const int MaximumBytes = 128 * 1024;
+
+    public DpapiLicenseStorage(string? path = null)
+    {
+        // Defaults to a per-user local folder, matching current-user protection.
+        this.path = path ?? Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            "Ixdano", "Windows", "Licensing", "installation-v1.bin");
+    }
+}
