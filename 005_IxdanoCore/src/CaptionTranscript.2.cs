@@ -3,26 +3,8 @@ namespace Ixdano.Core;
 /// <summary>
 /// Ordered, thread-safe caption list keyed by turn id, in first-seen order.
 /// </summary>
-public sealed class CaptionTranscript
+public sealed partial class CaptionTranscript
 {
-    private readonly object gate = new();
-    private readonly List<CaptionUpdate> captions = [];
-    /// <summary>
-    /// Maps each turn id to its index in captions; indexes never shift because entries are only
-    /// replaced or appended.
-    /// </summary>
-    private readonly Dictionary<Guid, int> positions = [];
-
-    public IReadOnlyList<CaptionUpdate> Snapshot()
-    {
-        lock (gate)
-        {
-            // Copies under the lock so callers can enumerate while recognition keeps applying
-            // updates.
-            return Array.AsReadOnly(captions.ToArray());
-        }
-    }
-
     /// <summary>
     /// Returns the stored caption when it changed, or null when the update was ignored or made no
     /// difference.

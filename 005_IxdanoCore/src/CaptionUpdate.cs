@@ -3,7 +3,7 @@
  */
 namespace Ixdano.Core;
 
-public sealed record CaptionUpdate(
+public sealed partial record CaptionUpdate(
     Guid TurnId,
     TimeSpan Offset,
     string Text,

@@ -3,76 +3,8 @@ using System.Text;
 
 namespace Ixdano.Core;
 
-public static class MarkdownTranscript
+public static partial class MarkdownTranscript
 {
-    /// <summary>
-    /// Renders a recording as Markdown; blank captions are skipped and not counted in the segment
-    /// total.
-    /// </summary>
-    public static string Generate(RecordingResult recording)
-    {
-        ArgumentNullException.ThrowIfNull(recording);
-
-        var captions = recording.Captions
-            .Where(static c => !string.IsNullOrWhiteSpace(c.Text))
-            .ToArray();
-        var duration = recording.EndedAt - recording.StartedAt;
-        // A clock that moved backwards would give a negative span, which is shown as zero.
-        if (duration < TimeSpan.Zero)
-        {
-            duration = TimeSpan.Zero;
-        }
-
-        var markdown = new StringBuilder("# Meeting Transcription\n\n");
-        markdown.Append("**Date:** ").Append(recording.StartedAt.ToString(
-            "MMMM d, yyyy 'at' HH:mm zzz", CultureInfo.InvariantCulture)).Append("\n\n");
-        markdown.Append("**Duration:** ").Append(FormatDuration(duration)).Append("\n\n");
-        markdown.Append("**Total segments:** ").Append(captions.Length.ToString(
-            CultureInfo.InvariantCulture)).Append("\n\n---\n\n");
-
-        foreach (var caption in captions)
-        {
-            // Each timestamp is wall-clock time, start plus offset, so 09:58:30 plus 00:03:05
-            // prints 10:01:35.
-            markdown.Append("**").Append((recording.StartedAt + caption.Offset).ToString(
-                "HH:mm:ss", CultureInfo.InvariantCulture));
-            if (!string.IsNullOrWhiteSpace(caption.Speaker))
-            {
-                markdown.Append(" — ").Append(caption.Speaker);
-            }
-            markdown.Append("**  \n");
-            // Normalizes CR and CRLF to LF so every line of a multi-line caption gets its own
-            // quote prefix.
-            var original = caption.Text.Replace("\r\n", "\n", StringComparison.Ordinal)
-                .Replace('\r', '\n');
-            // Prefer the newest translation for this exact utterance; the source-text
-            // check skips translations made for another text under the same turn id.
-            var translation = recording.Translations?.LastOrDefault(t =>
-                t.TurnId == caption.TurnId && t.SourceText == caption.Text);
-            // A translation identical to the original apart from surrounding whitespace is not
-            // repeated.
-            if (translation is not null && !string.IsNullOrWhiteSpace(translation.Text) &&
-                translation.Text.Trim() != caption.Text.Trim())
-            {
-                // Source-dominant Markdown: the recognized utterance is the
-                // primary line and its translation is a concise secondary (readable in any
-                // renderer/editor, no HTML required).
-                markdown.Append("> ").Append(original.Replace(
-                    "\n", "\n> ", StringComparison.Ordinal)).Append("\n\n");
-                markdown.Append(translation.Text
-                    .Replace("\r\n", "\n", StringComparison.Ordinal).Replace('\r', '\n'))
-                    .Append("\n\n");
-            }
-            else
-            {
-                markdown.Append(original).Append("\n\n");
-            }
-        }
-
-        markdown.Append("---\n\n*Transcribed by Ixdano*\n");
-        return markdown.ToString();
-    }
-
     /// <summary>
     /// Writes the Markdown beside any existing transcripts and returns the path actually used.
     /// </summary>

@@ -8,7 +8,7 @@ using System.Text;
 
 namespace Ixdano.Core;
 
-public static class MarkdownTranscript
+public static partial class MarkdownTranscript
 {
     public static string Generate(RecordingResult recording)
     {
@@ -62,79 +62,5 @@ public static class MarkdownTranscript
         sb.Append("---\n\n");
         sb.Append("*Transcribed by Ixdano*\n");
         return sb.ToString();
-    }
-
-    public static async Task<string> SaveAsync(RecordingResult recording, string directory,
-        CancellationToken cancellationToken = default)
-    {
-        ArgumentException.ThrowIfNullOrWhiteSpace(directory);
-        var markdown = Generate(recording);
-        // Checked after rendering, so a cancelled save creates no directory or file.
-        cancellationToken.ThrowIfCancellationRequested();
-
-        directory = Path.GetFullPath(directory);
-        Directory.CreateDirectory(directory);
-        // Use a timestamp plus an atomic exclusive create. Existence checks are
-        // not sufficient because two completing recordings can pass the same
-        // check and separately open the same second-level filename.
-        var baseName = $"transcript_{recording.StartedAt.ToString("yyyy-MM-dd_HHmmss",
-            CultureInfo.InvariantCulture)}";
-        var destination = Path.Combine(directory, baseName + ".md");
-        FileStream stream;
-        while (true)
-        {
-            cancellationToken.ThrowIfCancellationRequested();
-            try
-            {
-                // CreateNew fails if the name exists, so an earlier transcript is never
-                // overwritten.
-                stream = new FileStream(destination, FileMode.CreateNew, FileAccess.Write,
-                    FileShare.None, bufferSize: 4096, FileOptions.Asynchronous);
-                break;
-            }
-            catch (IOException) when (File.Exists(destination) || Directory.Exists(destination))
-            {
-                // Another save already holds this name. Preserve its artifact
-                // and retry with a unique suffix.
-                destination = Path.Combine(directory, $"{baseName}_{Guid.NewGuid():N}.md");
-            }
-        }
-
-        var complete = false;
-        try
-        {
-            // The stream is disposed before the finally block runs, so the delete is not blocked
-            // by this handle.
-            await using (stream)
-            {
-                await stream.WriteAsync(Encoding.UTF8.GetBytes(markdown), cancellationToken)
-                    .ConfigureAwait(false);
-                await stream.FlushAsync(cancellationToken).ConfigureAwait(false);
-            }
-
-            complete = true;
-            return destination;
-        }
-        finally
-        {
-            // Cancellation, disk, permission, or encoder faults must not leave a
-            // valid-looking empty/partial transcript as a committed artifact.
-            if (!complete) File.Delete(destination);
-        }
-    }
-
-    private static string FormatDuration(TimeSpan duration)
-    {
-        // Fractions of a second are truncated. Example: 3725.9 seconds gives 1h 2m 5s, and 59.9
-        // gives 59s.
-        var totalSeconds = (long)duration.TotalSeconds;
-        if (totalSeconds < 3600)
-        {
-            return totalSeconds < 60
-                ? $"{totalSeconds}s"
-                : $"{totalSeconds / 60}m {totalSeconds % 60}s";
-        }
-
-        return $"{totalSeconds / 3600}h {totalSeconds % 3600 / 60}m {totalSeconds % 60}s";
     }
 }

@@ -4,7 +4,7 @@
  */
 namespace Ixdano.Core;
 
-public sealed record RecordingResult(
+public sealed partial record RecordingResult(
     DateTimeOffset StartedAt,
     DateTimeOffset EndedAt,
     IReadOnlyList<CaptionUpdate> Captions,
@@ -13,5 +13,3 @@ public sealed record RecordingResult(
 {
     public bool HasErrors => Error is not null;
 }
-
-public sealed record CaptionTranslation(Guid TurnId, string SourceText, string Text, string TargetLanguage);
