@@ -22,4 +22,21 @@ public sealed class DpapiLicenseStorage : ILicenseStorage
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             "Ixdano", "Windows", "Licensing", "installation-v1.bin");
     }
+
+    public byte[]? Load()
+    {
+        if (!File.Exists(path)) return null;
+        if (new FileInfo(path).Length > MaximumBytes) throw LicenseException.StorageUnavailable();
+        return ProtectedData.Unprotect(File.ReadAllBytes(path), Entropy, DataProtectionScope.CurrentUser);
+    }
+
+    public void Save(byte[] data)
+    {
+        var protectedData = ProtectedData.Protect(data, Entropy, DataProtectionScope.CurrentUser);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        // Written beside the file and moved over it, so a failed write never leaves a partial file.
+        var temporary = path + ".tmp";
+        File.WriteAllBytes(temporary, protectedData);
+        File.Move(temporary, path, overwrite: true);
+    }
 }
