@@ -13,7 +13,7 @@ namespace Ixdano.Services;
 
 // Runs the ordered translation background service: the newest live text for each
 // utterance wins and stale intermediate edits are skipped.
-public sealed class CaptionTranslationQueue : IAsyncDisposable
+public sealed partial class CaptionTranslationQueue : IAsyncDisposable
 {
     private readonly object _gate = new();
     private readonly Channel<Guid> _work = Channel.CreateUnbounded<Guid>(
@@ -80,6 +80,7 @@ public sealed class CaptionTranslationQueue : IAsyncDisposable
         _worker = Task.Run(RunAsync);
     }
 
+    /// <summary>Coalesces stale updates, save for the final text so an interim can never win.</summary>
     public void Enqueue(CaptionUpdate caption)
     {
         lock (_gate)
@@ -112,6 +113,7 @@ public sealed class CaptionTranslationQueue : IAsyncDisposable
         }
     }
 
+    /// <summary>Translations of the latest text, ready before disposal.</summary>
     public IReadOnlyList<CaptionTranslation> Snapshot()
     {
         lock (_gate)

@@ -1,18 +1,5 @@
 namespace Ixdano.Services;
 
-/// <summary>How a model must be obtained and installed.</summary>
-public enum ModelPackage
-{
-    /// <summary>
-    /// Downloaded as a single file.
-    /// </summary>
-    File,
-    /// <summary>
-    /// Downloaded as a zip archive and extracted on install.
-    /// </summary>
-    Archive,
-}
-
 /// <summary>A model that can be downloaded and installed.</summary>
 public sealed record ModelDefinition(
     string Id,
@@ -25,4 +12,4 @@ public sealed record ModelDefinition(
     string Sha256,
     ModelPackage Package = ModelPackage.File,
     string? ArchiveRoot = null,
-    IReadOnlyList<string>? RequiredFiles = null);
+    params IReadOnlyList<string> RequiredFiles);

@@ -63,3 +63,153 @@ public static class ModelCatalog
       new("speaker-embedding","Speaker embeddings","Anonymous voices · NeMo TitaNet small", ModelKind.Speakers,40_257_283,"nemo_en_titanet_small.onnx","https://github.com/k2-fsa/sherpa-onnx/releases/download/speaker-recongition-models/nemo_en_titanet_small.onnx","ad4a1802485d8b34c722d2a9d04249662f2ece5d28a7a039063ca22f515a789e",ModelPackage.File,null,"nemo_en_titanet_small.onnx")
     ];
 }
+
+/// <summary>
+/// Keeps one folder per model under its directory. A download and its unpacked files stay in
+/// hidden paths beside that folder until size, SHA-256 and every required file check out, so a
+/// cancelled or failed preparation never leaves a folder that counts as ready.
+/// </summary>
+public sealed class ModelManager
+{
+    private readonly string _directory;
+    private readonly IReadOnlyList<ModelDefinition> _items;
+    private readonly HttpClient _http;
+    /// <summary>
+    /// One gate per model id, so preparing and removing the same model never overlap.
+    /// </summary>
+    private readonly ConcurrentDictionary<string, SemaphoreSlim> _gates = new();
+
+    public ModelManager(string directory, IReadOnlyList<ModelDefinition>? items = null, HttpClient? httpClient = null)
+    {
+        _directory = Path.GetFullPath(directory);
+        _items = items ?? ModelCatalog.Items;
+        _http = httpClient ?? new HttpClient();
+    }
+
+    public string GetDirectory(string id) => Path.Combine(_directory, Get(id).Id);
+
+    /// <summary>
+    /// The definition's RelativeEntryPoint inside the model's folder; "." gives the folder itself.
+    /// </summary>
+    public string GetEntryPoint(string id) => Path.GetFullPath(Path.Combine(GetDirectory(id), Get(id).RelativeEntryPoint));
+
+    public Task<bool> IsReadyAsync(string id, CancellationToken cancellationToken = default)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        return Task.FromResult(IsReady(Get(id)));
+    }
+
+    public async Task PrepareAsync(string id, IProgress<ModelDownloadProgress>? progress = null, CancellationToken cancellationToken = default)
+    {
+        var model = Get(id);
+        var gate = _gates.GetOrAdd(model.Id, _ => new SemaphoreSlim(1, 1));
+        await gate.WaitAsync(cancellationToken);
+        var download = Path.Combine(_directory, $".{model.Id}.download");
+        var staging = Path.Combine(_directory, $".{model.Id}.staging");
+        try
+        {
+            if (IsReady(model)) return;
+            Directory.CreateDirectory(_directory);
+            DeletePath(download);
+            DeletePath(staging);
+            long received = 0;
+            using (var response = await _http.GetAsync(model.Url, HttpCompletionOption.ResponseHeadersRead, cancellationToken))
+            {
+                response.EnsureSuccessStatusCode();
+                await using var input = await response.Content.ReadAsStreamAsync(cancellationToken);
+                await using var output = new FileStream(download, FileMode.CreateNew, FileAccess.Write, FileShare.None, 81920, FileOptions.Asynchronous);
+                var buffer = new byte[81920];
+                int read;
+                while ((read = await input.ReadAsync(buffer, cancellationToken)) > 0)
+                {
+                    await output.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
+                    received += read;
+                    progress?.Report(new(model.Id, "Downloading", received, model.DownloadBytes));
+                }
+            }
+
+            progress?.Report(new(model.Id, "Verifying", received, model.DownloadBytes));
+            if (received != model.DownloadBytes)
+                throw new InvalidDataException($"The download of {model.Name} has {received} bytes instead of {model.DownloadBytes}.");
+            await using (var stream = File.OpenRead(download))
+            {
+                var hash = Convert.ToHexStringLower(await SHA256.HashDataAsync(stream, cancellationToken));
+                if (!string.Equals(hash, model.Sha256, StringComparison.OrdinalIgnoreCase))
+                    throw new InvalidDataException($"The download of {model.Name} does not match its SHA-256 checksum.");
+            }
+
+            progress?.Report(new(model.Id, "Unpacking", received, model.DownloadBytes));
+            Directory.CreateDirectory(staging);
+            switch (model.Package)
+            {
+                case ModelPackage.Zip:
+                    ZipFile.ExtractToDirectory(download, staging);
+                    break;
+                case ModelPackage.TarBzip2:
+                    await using (var file = File.OpenRead(download))
+                    await using (var bzip2 = new ICSharpCode.SharpZipLib.BZip2.BZip2InputStream(file))
+                        await System.Formats.Tar.TarFile.ExtractToDirectoryAsync(bzip2, staging, false, cancellationToken);
+                    break;
+                default:
+                    File.Move(download, Path.Combine(staging, model.RelativeEntryPoint));
+                    break;
+            }
+
+            // An archive that unpacks into its own folder names it as ArchiveRoot; that folder
+            // becomes the model's folder.
+            var root = model.ArchiveRoot is null ? staging : Path.Combine(staging, model.ArchiveRoot);
+            var missing = model.RequiredFiles.FirstOrDefault(file => !File.Exists(Path.Combine(root, file)));
+            if (missing is not null)
+                throw new InvalidDataException($"{model.Name} is missing {missing} after unpacking.");
+            var target = GetDirectory(model.Id);
+            DeletePath(target);
+            Directory.Move(root, target);
+            progress?.Report(new(model.Id, "Ready offline", received, model.DownloadBytes));
+        }
+        finally
+        {
+            DeletePath(download);
+            DeletePath(staging);
+            gate.Release();
+        }
+    }
+
+    /// <summary>
+    /// One entry per catalog model: bytes of its folder on disk (0 when absent), readiness and folder.
+    /// </summary>
+    public Task<IReadOnlyList<ModelStorageEntry>> InspectAsync()
+    {
+        IReadOnlyList<ModelStorageEntry> entries = _items.Select(model =>
+        {
+            var directory = GetDirectory(model.Id);
+            var bytes = Directory.Exists(directory)
+                ? new DirectoryInfo(directory).EnumerateFiles("*", SearchOption.AllDirectories).Sum(file => file.Length)
+                : 0;
+            return new ModelStorageEntry(model.Id, model.Name, bytes, IsReady(model), directory);
+        }).ToArray();
+        return Task.FromResult(entries);
+    }
+
+    public async Task DeleteAsync(string id)
+    {
+        var model = Get(id);
+        var gate = _gates.GetOrAdd(model.Id, _ => new SemaphoreSlim(1, 1));
+        await gate.WaitAsync();
+        try { DeletePath(GetDirectory(model.Id)); }
+        finally { gate.Release(); }
+    }
+
+    private ModelDefinition Get(string id) => _items.SingleOrDefault(m => m.Id == id) ?? throw new ArgumentException("Unknown model.", nameof(id));
+
+    private bool IsReady(ModelDefinition model)
+    {
+        var directory = GetDirectory(model.Id);
+        return Directory.Exists(directory) && model.RequiredFiles.All(file => File.Exists(Path.Combine(directory, file)));
+    }
+
+    private static void DeletePath(string path)
+    {
+        if (File.Exists(path)) File.Delete(path);
+        else if (Directory.Exists(path)) Directory.Delete(path, true);
+    }
+}

@@ -5,7 +5,13 @@ namespace Ixdano.Services;
 /// </summary>
 public enum ModelPackage
 {
+    /// <summary>
+    /// Downloaded as a single file.
+    /// </summary>
     File,
+    /// <summary>
+    /// Downloaded as a zip archive and extracted on install.
+    /// </summary>
     Zip,
     TarBzip2
 }

@@ -5,9 +5,4 @@ namespace Ixdano.Services;
 /// <summary>
 /// Compared by value across all five fields; Error defaults to null.
 /// </summary>
-public sealed record TranslationUpdate(
-    Guid TurnId,
-    string SourceText,
-    string Text,
-    TranslationStatus Status,
-    string? Error = null);
+public sealed partial record TranslationUpdate;

@@ -3,7 +3,7 @@
  */
 namespace Ixdano.Services;
 
-public sealed record TranslationUpdate(
+public sealed partial record TranslationUpdate(
     Guid TurnId,
     string SourceText,
     string Text,
