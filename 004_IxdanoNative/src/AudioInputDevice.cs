@@ -1,7 +1,8 @@
 /*
  * Captures audio from a Windows capture endpoint through WASAPI shared mode on a dedicated MTA
- * thread. Each packet is converted by Pcm16kConverter, and gaps reported by AudioPacketTimeline
- * are filled with generated silence. The result is cut into fixed 3,200-sample arrays and queued
+ * thread, or from a render endpoint in loopback mode for WasapiLoopbackAudioSource. Each packet
+ * is converted by Pcm16kConverter, and gaps reported by AudioPacketTimeline are filled with
+ * generated silence. The result is cut into fixed 3,200-sample arrays and queued
  * in a bounded channel. Call StartAsync once, read packets with ReadAllAsync, then call StopAsync
  * or DisposeAsync. The channel completes with the capture failure, if any, so readers see errors
  * from the capture thread.
@@ -37,6 +38,10 @@ public sealed class WasapiMicrophoneAudioSource : Core.IAudioSource, IAsyncDispo
 
     private readonly string? deviceId;
     /// <summary>
+    /// Capture for a microphone; Render captures what an output endpoint plays, in loopback mode.
+    /// </summary>
+    private readonly DataFlow flow;
+    /// <summary>
     /// Holds at most 600 packets. Writes use TryWrite, so a full queue throws in FlushPending and
     /// ends capture instead of blocking the capture thread.
     /// </summary>
@@ -53,8 +58,14 @@ public sealed class WasapiMicrophoneAudioSource : Core.IAudioSource, IAsyncDispo
     private Exception? failure;
 
     public WasapiMicrophoneAudioSource(string? deviceId = null)
+        : this(deviceId, DataFlow.Capture)
+    {
+    }
+
+    internal WasapiMicrophoneAudioSource(string? deviceId, DataFlow flow)
     {
         this.deviceId = deviceId;
+        this.flow = flow;
         samples = Channel.CreateBounded<float[]>(new BoundedChannelOptions(600)
         {
             SingleReader = true,
@@ -68,20 +79,22 @@ public sealed class WasapiMicrophoneAudioSource : Core.IAudioSource, IAsyncDispo
     /// Each enumerated device is disposed right after its ID and name are read. The list is sorted
     /// with the default first, then by name, and is empty when no capture device is active.
     /// </summary>
-    public static IReadOnlyList<AudioInputDevice> GetInputDevices()
+    public static IReadOnlyList<AudioInputDevice> GetInputDevices() => GetDevices(DataFlow.Capture);
+
+    internal static IReadOnlyList<AudioInputDevice> GetDevices(DataFlow flow)
     {
         using var enumerator = new MMDeviceEnumerator();
         string? defaultId = null;
         try
         {
-            using var defaultDevice = enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Communications);
+            using var defaultDevice = enumerator.GetDefaultAudioEndpoint(flow, Role.Communications);
             defaultId = defaultDevice.ID;
         }
         catch (COMException)
         {
             try
             {
-                using var defaultDevice = enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Multimedia);
+                using var defaultDevice = enumerator.GetDefaultAudioEndpoint(flow, Role.Multimedia);
                 defaultId = defaultDevice.ID;
             }
             catch (COMException)
@@ -91,7 +104,7 @@ public sealed class WasapiMicrophoneAudioSource : Core.IAudioSource, IAsyncDispo
         }
 
         var devices = new List<AudioInputDevice>();
-        foreach (var device in enumerator.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active))
+        foreach (var device in enumerator.EnumerateAudioEndPoints(flow, DeviceState.Active))
         {
             using (device)
                 devices.Add(new AudioInputDevice(device.ID, device.FriendlyName, device.ID == defaultId));
@@ -156,7 +169,8 @@ public sealed class WasapiMicrophoneAudioSource : Core.IAudioSource, IAsyncDispo
         }
         await completed.Task.WaitAsync(cancellationToken).ConfigureAwait(false);
         if (failure is not null)
-            throw new IOException("Microphone capture stopped unexpectedly. " + failure.Message, failure);
+            throw new IOException((flow == DataFlow.Render ? "System audio" : "Microphone") +
+                " capture stopped unexpectedly. " + failure.Message, failure);
     }
 
     public async ValueTask DisposeAsync()
@@ -187,10 +201,12 @@ public sealed class WasapiMicrophoneAudioSource : Core.IAudioSource, IAsyncDispo
         {
             using var enumerator = new MMDeviceEnumerator();
             using var device = string.IsNullOrWhiteSpace(deviceId)
-                ? GetDefaultCaptureDevice(enumerator)
+                ? GetDefaultCaptureDevice(enumerator, flow)
                 : enumerator.GetDevice(deviceId);
-            if (device.DataFlow != DataFlow.Capture || device.State != DeviceState.Active)
-                throw new IOException("The selected microphone is no longer available. Choose an active microphone or disable microphone capture.");
+            if (device.DataFlow != flow || device.State != DeviceState.Active)
+                throw new IOException(flow == DataFlow.Render
+                    ? "The selected output is no longer available. Choose an active output device and try again."
+                    : "The selected microphone is no longer available. Choose an active microphone or disable microphone capture.");
 
             audioClient = device.AudioClient;
             var format = audioClient.MixFormat;
@@ -199,7 +215,7 @@ public sealed class WasapiMicrophoneAudioSource : Core.IAudioSource, IAsyncDispo
             // The mix format is used unchanged, so shared mode accepts it.
             audioClient.Initialize(
                 AudioClientShareMode.Shared,
-                AudioClientStreamFlags.None,
+                flow == DataFlow.Render ? AudioClientStreamFlags.Loopback : AudioClientStreamFlags.None,
                 200 * 10_000,
                 0,
                 format,
@@ -263,17 +279,17 @@ public sealed class WasapiMicrophoneAudioSource : Core.IAudioSource, IAsyncDispo
         }
     }
 
-    private static MMDevice GetDefaultCaptureDevice(MMDeviceEnumerator enumerator)
+    private static MMDevice GetDefaultCaptureDevice(MMDeviceEnumerator enumerator, DataFlow flow)
     {
         try
         {
-            return enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Communications);
+            return enumerator.GetDefaultAudioEndpoint(flow, Role.Communications);
         }
         catch (COMException)
         {
             // When no communications default exists, the multimedia default is tried, and its
             // failure propagates to Capture.
-            return enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Multimedia);
+            return enumerator.GetDefaultAudioEndpoint(flow, Role.Multimedia);
         }
     }
 
@@ -369,7 +385,9 @@ public sealed class WasapiMicrophoneAudioSource : Core.IAudioSource, IAsyncDispo
         // receive; a partial one is copied to its exact length.
         var packet = pendingCount == pending.Length ? pending : pending[..pendingCount];
         if (!samples.Writer.TryWrite(packet))
-            throw new IOException("Local microphone transcription fell too far behind.");
+            throw new IOException(flow == DataFlow.Render
+                ? "Local transcription fell too far behind the system audio."
+                : "Local microphone transcription fell too far behind.");
         pending = new float[PacketSamples];
         pendingCount = 0;
     }

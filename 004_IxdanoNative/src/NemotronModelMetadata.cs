@@ -26,6 +26,69 @@ public static partial class NemotronModelMetadata
     internal static int ReadWindowSizeFrames(string encoderPath) =>
         ReadIntegerMetadata(encoderPath, "window_size");
 
+    /// <summary>
+    /// Scans the top-level ModelProto fields for metadata_props (field 14), each a
+    /// StringStringEntryProto with key in field 1 and value in field 2, and parses the value of
+    /// the first entry named key. Every other field is skipped without being read.
+    /// </summary>
+    private static int ReadIntegerMetadata(string path, string key)
+    {
+        using var stream = File.OpenRead(path);
+        while (stream.Position < stream.Length)
+        {
+            var tag = Varint(stream);
+            if (tag != (14 << 3 | 2))
+            {
+                Skip(stream, tag);
+                continue;
+            }
+
+            var length = checked((long)ReadLength(stream));
+            var end = stream.Position + length;
+            string? name = null;
+            string? value = null;
+            while (stream.Position < end)
+            {
+                var field = Varint(stream);
+                if (field is (1 << 3 | 2) or (2 << 3 | 2))
+                {
+                    var bytes = new byte[ReadLength(stream)];
+                    stream.ReadExactly(bytes);
+                    if (field == (1 << 3 | 2)) name = System.Text.Encoding.UTF8.GetString(bytes);
+                    else value = System.Text.Encoding.UTF8.GetString(bytes);
+                }
+                else
+                {
+                    Skip(stream, field);
+                }
+            }
+            // An entry whose last field runs past its declared length is malformed.
+            if (stream.Position != end)
+            {
+                throw new InvalidDataException();
+            }
+            if (name == key)
+            {
+                return int.TryParse(value, System.Globalization.NumberStyles.Integer,
+                    System.Globalization.CultureInfo.InvariantCulture, out var result)
+                    ? result
+                    : throw new InvalidDataException($"The encoder's {key} metadata is not an integer.");
+            }
+        }
+        throw new InvalidDataException($"The encoder has no {key} metadata.");
+    }
+
+    private static ulong ReadLength(Stream stream)
+    {
+        var length = Varint(stream);
+        // As in Skip, a length past the end of the file is rejected.
+        if (length > (ulong)(stream.Length - stream.Position))
+        {
+            throw new InvalidDataException();
+        }
+        return length;
+    }
+
     private static void Skip(Stream stream, ulong tag)
     {
         // Field number zero is invalid in protobuf.
