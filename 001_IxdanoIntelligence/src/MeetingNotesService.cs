@@ -95,7 +95,7 @@ public sealed class MeetingNotesService
         string raw = await ReduceAsync(refs, MeetingTask, background, null, cancellationToken).ConfigureAwait(false);
         // The context matches are copied into the result, and a null context becomes an empty
         // collection.
-        return new MeetingNotes(raw, transcript.Mode, [.. context ?? []]);
+        return new MeetingNotes(raw, DateTimeOffset.Now, transcript.Fingerprint, transcript.SegmentCount, [.. context ?? []]);
     }
 
     public async Task<string> SummarizeFileAsync(string relativePath, string text, bool isPartial, CancellationToken cancellationToken = default)
