@@ -72,6 +72,26 @@ internal sealed partial record AppSettings
     /// </summary>
     internal static AppSettings Load(out string? warning) => Load(Root, out warning);
 
+    /// <summary>
+    /// Reads settings.json from the folder. A missing file gives the defaults; one that cannot be
+    /// read or parsed gives the defaults with a warning and is left as it is.
+    /// </summary>
+    internal static AppSettings Load(string rootDirectory, out string? warning)
+    {
+        warning = null;
+        var path = Path.Combine(rootDirectory, "settings.json");
+        if (!File.Exists(path)) return new();
+        try
+        {
+            return JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(path)) ?? new();
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException)
+        {
+            warning = "Settings could not be read, so the defaults are used this time. " + exception.Message;
+            return new();
+        }
+    }
+
     internal void Save(string? rootDirectory = null)
     {
         // A null argument means Root; any other directory redirects both the folder and

@@ -9,7 +9,7 @@ using Ixdano.Intelligence;
 namespace Ixdano.Windows;
 
 /// <summary>Notes generated from a completed recording, retained as their own result.</summary>
-internal sealed class CompletedNotesResult(
+internal sealed partial class CompletedNotesResult(
     Guid recordingIdentity, DateTimeOffset recordingStartedAt, MeetingNotes notes, SavedConversation? baseline) : ObservableValue
 {
     private readonly DateTimeOffset recordingStartedAt = recordingStartedAt;

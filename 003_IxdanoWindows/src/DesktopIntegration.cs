@@ -15,7 +15,7 @@ using System.Windows.Interop;
 
 namespace Ixdano.Windows;
 
-internal sealed class DesktopIntegration : IDisposable
+internal sealed partial class DesktopIntegration : IDisposable
 {
     /// <summary>
     /// CallbackMessage lies in the WM_APP range, and the shell sends it to the window for icon

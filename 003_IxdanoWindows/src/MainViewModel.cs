@@ -15,7 +15,7 @@ using Ixdano.Services;
 
 namespace Ixdano.Windows;
 
-internal sealed class MainViewModel : ObservableValue
+internal sealed partial class MainViewModel : ObservableValue
 {
     /// <summary>
     /// Directories, show-captions and language are copied out of the settings once and edited here,
@@ -159,10 +159,10 @@ internal sealed class MainViewModel : ObservableValue
     }
 
     /// <summary>
-    /// Settings can change only while idle in the Ready phase and while no download, shutdown or
+    /// Settings can change only in the Idle phase and while no download, shutdown or
     /// startup work is running.
     /// </summary>
-    public bool CanConfigure => Phase == RecordingPhase.Ready
+    public bool CanConfigure => Phase == RecordingPhase.Idle
         && !IsDownloading && !IsClosing && !IsInitializing;
     /// <summary>
     /// A new recording is blocked while the previous result is still unsaved, so that result cannot
@@ -174,7 +174,7 @@ internal sealed class MainViewModel : ObservableValue
     public bool CanOpenTranscript => HasSavedTranscript;
 
     /// <summary>
-    /// Shows the busy indicator only during the three in-between phases; Ready and Recording hide
+    /// Shows the busy indicator only during the three in-between phases; Idle and Recording hide
     /// it.
     /// </summary>
     public Visibility TransitionVisibility =>

@@ -15,6 +15,7 @@ using Ixdano.Native;
 using Ixdano.Services;
 using Application = System.Windows.Application;
 using CheckBox = System.Windows.Controls.CheckBox;
+using LicenseManager = Ixdano.Licensing.LicenseManager;
 using ContextMenu = System.Windows.Controls.ContextMenu;
 using MenuItem = System.Windows.Controls.MenuItem;
 using MessageBox = System.Windows.MessageBox;
@@ -605,12 +606,12 @@ public partial class MainWindow : Window
         queue.Updated += update => Dispatcher.InvokeAsync(() =>
         {
             if (!ReferenceEquals(_translationQueue, queue)) return;
-            // Pending shows an updating label. A stale result with no text shows the error, and
-            // stale text keeps the old translation marked as previous. Any other status shows no
+            // Updating shows an updating label. A failed result with no text shows the error, and
+            // failed text keeps the old translation marked as previous. Any other status shows no
             // label.
-            var label = update.Status == TranslationStatus.Pending
+            var label = update.Status == TranslationStatus.Updating
                 ? "Updating translation…"
-                : update.Status == TranslationStatus.Stale
+                : update.Status == TranslationStatus.Failed
                     ? (update.Text.Length == 0
                         ? "Translation unavailable: " + update.Error
                         : "Previous translation · " + update.Error)
@@ -661,7 +662,7 @@ public partial class MainWindow : Window
         // The snapshot's end time is the moment of the checkpoint. Translations are included only
         // while a queue exists, and stay null otherwise.
         var snapshot = new RecordingResult(
-            session.StartedAt, DateTimeOffset.Now, session.Captions,
+            session.StartedAt, DateTimeOffset.Now, session.Captions, null,
             Translations: _translationQueue?.Snapshot());
         _checkpointTask = CheckpointAsync(snapshot);
     }

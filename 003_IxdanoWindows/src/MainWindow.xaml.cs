@@ -18,60 +18,6 @@ using Ixdano.Native;
 
 namespace Ixdano.Windows;
 
-internal abstract class ObservableValue
-    : INotifyPropertyChanged
-{
-    public event PropertyChangedEventHandler?
-        PropertyChanged;
-
-    /// <summary>
-    /// CallerMemberName fills in the calling property's name when none is passed.
-    /// </summary>
-    protected void Changed(
-        [CallerMemberName] string? propertyName = null
-    ) =>
-        PropertyChanged?.Invoke(
-            this,
-            new PropertyChangedEventArgs(
-                propertyName
-            )
-        );
-
-    /// <summary>
-    /// Assigns the value and raises PropertyChanged only when it differs by the default comparer.
-    /// Returns whether it changed, so a setter can skip follow-up work.
-    /// </summary>
-    protected bool Set<T>(
-        ref T field,
-        T value,
-        [CallerMemberName] string? propertyName = null
-    )
-    {
-        if (
-            EqualityComparer<T>.Default.Equals(
-                field,
-                value
-            )
-        )
-        {
-            return false;
-        }
-        field = value;
-        Changed(propertyName);
-        return true;
-    }
-}
-
-internal sealed record DeviceChoice(
-    string Id,
-    string Name
-);
-
-internal sealed record LanguageChoice(
-    string Code,
-    string Name
-);
-
 /// <summary>
 /// The row keeps its translation across caption updates; only SetTranslation replaces it.
 /// </summary>
