@@ -162,11 +162,11 @@ public sealed class OpenAiRealtimeRecognizer : ISpeechRecognizer, IRecognitionFa
         transcript = new RealtimeTranscriptTracker(language == "auto" ? "unknown" : language);
     }
 
-    public static async Task<OpenAiRealtimeRecognizer> ConnectAsync(string apiKey, string language = "auto", CancellationToken cancellationToken = default)
+    public static async Task<OpenAiRealtimeRecognizer> ConnectAsync(string apiKey, string language = "auto", CancellationToken cancellationToken = default, Uri? endpoint = null)
     {
         language = NormalizeLanguage(language);
         return await ConnectAsync(
-            await RealtimeConnection.ConnectAsync(apiKey, cancellationToken).ConfigureAwait(false),
+            await RealtimeConnection.ConnectAsync(apiKey, cancellationToken, endpoint).ConfigureAwait(false),
             language,
             TimeSpan.FromSeconds(30),
             TimeSpan.FromSeconds(20),
