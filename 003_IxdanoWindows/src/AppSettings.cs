@@ -27,7 +27,7 @@ internal sealed partial record AppSettings
     /// </summary>
     public string TranscriptDirectory { get; init; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Ixdano", "Transcripts");
-    public string DeviceId { get; init; } = "";
+    public string? DeviceId { get; init; }
     public string Language { get; init; } = "auto";
     public bool ShowCaptions { get; init; } = true;
     public string SpeechModelId { get; init; } = "nemotron-accurate";

@@ -314,11 +314,22 @@ internal sealed partial class MainViewModel : ObservableValue
         set => Preference(_preferences with { SpeechModelId = value });
     }
 
+    /// <summary>
+    /// The two engine radio buttons read and set SpeechEngine through the flags below, so both are
+    /// notified with it.
+    /// </summary>
     public string SpeechEngine
     {
         get => _preferences.SpeechEngine;
-        set => Preference(_preferences with { SpeechEngine = value });
+        set
+        {
+            Preference(_preferences with { SpeechEngine = value });
+            Changed(nameof(LocalSpeechEngineSelected)); Changed(nameof(OpenAiSpeechEngineSelected));
+        }
     }
+
+    public bool LocalSpeechEngineSelected { get => SpeechEngine == "local"; set { if (value) SpeechEngine = "local"; } }
+    public bool OpenAiSpeechEngineSelected { get => SpeechEngine == "openai"; set { if (value) SpeechEngine = "openai"; } }
 
     public bool UseCustomSpeechModel
     {

@@ -44,7 +44,7 @@ public partial class MainWindow : Window
     private Task _startupTask = Task.CompletedTask;
     private readonly RecoveryStore _recovery;
     private DateTimeOffset _lastCheckpoint = DateTimeOffset.MinValue;
-    private readonly string _rememberedDeviceId;
+    private readonly string? _rememberedDeviceId;
     private readonly CaptionWindow _captionWindow;
     private readonly ModelManager _models;
     private readonly LicenseManager _license;
@@ -305,7 +305,7 @@ public partial class MainWindow : Window
         if (!_viewModel.CanBeginAnalysis) return;
         var conversation = _viewModel.SelectedConversation;
         if (conversation is null) return;
-        MainTabs.SelectedIndex = 2;
+        MainTabs.SelectedIndex = 1;
         try
         {
             var saved = await SavedConversation.LoadAsync(conversation.Path);
@@ -595,11 +595,16 @@ public partial class MainWindow : Window
             4,
             null));
         await _translationRuntime.PrepareAsync();
-        var translator = new TranslationService(_translationRuntime);
+        // The Qwen notes model takes the instruction prompt; TranslateGemma takes its own template.
+        // Custom vocabulary becomes the glossary, and recent turns are sent only when enabled.
+        var translator = new TranslationService(
+            _translationRuntime, usesInstructionPrompt: settings.TranslationModelId == "notes-qwen");
         _translationQueue = new(
             translator.TranslateAsync,
             settings.TargetLanguage,
-            settings.Language);
+            settings.Language,
+            settings.CustomVocabularyEnabled ? VocabularyPostCorrector.ParseTerms(settings.CustomVocabulary) : [],
+            contextEnabled: settings.TranslationContextEnabled);
         // Local copy for the handler: updates raised by an older queue after it was replaced or
         // disposed fail the ReferenceEquals check and are dropped.
         var queue = _translationQueue;

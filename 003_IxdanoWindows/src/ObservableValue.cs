@@ -23,5 +23,5 @@ internal abstract class ObservableValue : INotifyPropertyChanged
     }
 }
 
-internal sealed record DeviceChoice(string Id, string Name);
+internal sealed record DeviceChoice(string? Id, string Name);
 internal sealed record LanguageChoice(string Code, string Name);
