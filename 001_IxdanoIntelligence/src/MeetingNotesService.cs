@@ -79,16 +79,17 @@ public sealed class MeetingNotesService
         var refs = new List<string>();
         foreach (TranscriptTurn turn in transcript.Turns)
         {
-            string line = turn.Reference + "\n";
-            // The reference header is part of every measured request, so SplitAsync leaves room
-            // for it in each piece of a long turn.
+            string line = "[" + turn.Id + "] " + turn.Reference + "\n";
+            // The header names the turn's ID beside its reference. It is part of every measured
+            // request, so SplitAsync leaves room for it in each piece of a long turn.
             var request = (string piece) => Request(MeetingTask, line + piece, background);
             foreach (var normal in await SplitAsync(turn.Text, request, cancellationToken).ConfigureAwait(false))
             {
                 string note = await runtime.GenerateAsync(request(normal), cancellationToken).ConfigureAwait(false);
                 // Citations are checked only against turns whose reference or bracketed ID appears
-                // in this piece, and they are written out as full references before reduction.
-                refs.Add(ValidateNotes(note, AllowedReferences(normal, references)));
+                // in the header or this piece, and they are written out as full references before
+                // reduction.
+                refs.Add(ValidateNotes(note, AllowedReferences(line + normal, references)));
             }
         }
         // Because references is null, the combined notes get only the generic output checks.

@@ -175,16 +175,14 @@ public sealed class ModelManager
     }
 
     /// <summary>
-    /// One entry per catalog model: bytes of its folder on disk (0 when absent), readiness and folder.
+    /// One entry per catalog model that has its folder on disk: bytes of that folder, readiness and folder.
     /// </summary>
     public Task<IReadOnlyList<ModelStorageEntry>> InspectAsync()
     {
-        IReadOnlyList<ModelStorageEntry> entries = _items.Select(model =>
+        IReadOnlyList<ModelStorageEntry> entries = _items.Where(model => Directory.Exists(GetDirectory(model.Id))).Select(model =>
         {
             var directory = GetDirectory(model.Id);
-            var bytes = Directory.Exists(directory)
-                ? new DirectoryInfo(directory).EnumerateFiles("*", SearchOption.AllDirectories).Sum(file => file.Length)
-                : 0;
+            var bytes = new DirectoryInfo(directory).EnumerateFiles("*", SearchOption.AllDirectories).Sum(file => file.Length);
             return new ModelStorageEntry(model.Id, model.Name, bytes, IsReady(model), directory);
         }).ToArray();
         return Task.FromResult(entries);

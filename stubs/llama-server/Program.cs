@@ -5,8 +5,8 @@
  * does), and serves on the given loopback address the endpoints the app calls: GET /health (503
  * while loading, then 200), POST /apply-template, /tokenize and /completion. Tokens are the word
  * and punctuation runs of the text. Every answer is computed from the prompt: meeting notes under
- * the headings the prompt requests, built from the turns and the references found in the source
- * material; a file summary made of the file's first words; a translation that is the current
+ * the headings the prompt requests, built from the turns of the source material and citing each
+ * by the turn ID ([T1]) that heads it; a file summary made of the file's first words; a translation that is the current
  * turn's text marked with the target language code. It exits by itself after a minute without
  * requests.
  */
@@ -195,8 +195,8 @@ internal static class Program
 
     /// <summary>
     /// Notes under the requested headings. Lines already under one of those headings (earlier
-    /// notes being combined) stay under it; other lines are speech, cited with the reference
-    /// that heads them: their first sentence goes to the first heading, questions to the
+    /// notes being combined) stay under it; other lines are speech, cited with the turn ID that
+    /// heads them (a header without an ID gives no citation): their first sentence goes to the first heading, questions to the
     /// question heading (with a suggestion under the follow-up heading), and sentences that
     /// decide or commit to the decision and action headings.
     /// </summary>
@@ -215,9 +215,9 @@ internal static class Program
                 current = named;
                 continue;
             }
-            if (Reference.Match(line) is { Success: true } header && header.Length == line.Length)
+            if (line.Length > 0 && Reference.Replace(line, "").Trim().Length == 0)
             {
-                (cite, current) = (line, null);
+                (cite, current) = (Reference.Matches(line).Select(header => header.Value).FirstOrDefault(header => header.StartsWith("[T")) ?? "", null);
                 continue;
             }
             line = line.TrimStart('-', '*', ' ');

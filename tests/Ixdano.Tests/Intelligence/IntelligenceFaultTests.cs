@@ -52,6 +52,17 @@ public sealed class IntelligenceFaultTests(IntelligenceLlamaFixture fixture) : I
         }
     }
 
+    [Fact]
+    public async Task NotesCitingATurnOutsideTheirPieceAreRefused()
+    {
+        var evidence = new TranscriptEvidence(
+            [new("T1", "10:02:00", "We ship on Friday.", "Host"), new("T2", "10:05:00", "Agreed.", "Guest")], "fingerprint");
+
+        var service = new MeetingNotesService(new AnsweringRuntime("- Ship on Friday [T2]."));
+
+        await Assert.ThrowsAsync<ModelOutputException>(() => service.GenerateAsync(evidence));
+    }
+
     [Theory]
     [InlineData("<think>plan the notes</think>## Summary")]
     [InlineData("{\"source_material\":\"We ship.\",\"background_context\":\"[]\"}")]
@@ -70,5 +81,12 @@ public sealed class IntelligenceFaultTests(IntelligenceLlamaFixture fixture) : I
         var notes = new MeetingNotes("## Summary\n\n- None stated", DateTimeOffset.Now, other.Fingerprint, other.SegmentCount, []);
 
         Assert.Throws<InvalidOperationException>(() => conversation.MarkdownWithNotes(notes));
+    }
+
+    private sealed class AnsweringRuntime(string answer) : ILocalTextRuntime
+    {
+        public Task<string> GenerateAsync(LocalTextRequest request, CancellationToken cancellationToken = default) => Task.FromResult(answer);
+
+        public Task<int> CountPromptTokensAsync(LocalTextRequest request, CancellationToken cancellationToken = default) => Task.FromResult(1);
     }
 }

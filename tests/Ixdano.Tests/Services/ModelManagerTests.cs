@@ -85,6 +85,7 @@ public sealed class ModelManagerTests : IDisposable
             Model("single", single, server.Url("single.onnx"), ModelPackage.File, "single.onnx", null, "single.onnx"),
             Model("pack", archive, server.Url("pack.tar.bz2"), ModelPackage.TarBzip2, "model.int8.onnx", "pack-1", "model.int8.onnx", "tokens.txt")]);
 
+        Assert.Empty(await models.InspectAsync());
         foreach (var id in new[] { "single", "pack" })
         {
             var progress = new ProgressLog();
@@ -105,7 +106,7 @@ public sealed class ModelManagerTests : IDisposable
 
         await models.DeleteAsync("pack");
         Assert.False(await models.IsReadyAsync("pack"));
-        Assert.Equal([true, false], (await models.InspectAsync()).Select(s => s.IsReady));
+        Assert.Equal(["single"], (await models.InspectAsync()).Select(s => s.Id));
     }
 
     [Theory]
