@@ -30,6 +30,7 @@ internal sealed partial class MainViewModel : ObservableValue
     /// </summary>
     private LanguageChoice _selectedLanguage = null!;
     private bool _showCaptions;
+    private bool _followCaptions = true;
     private bool _hasUnsavedResult;
     private bool _hasSavedTranscript;
     private RecordingPhase _phase;
@@ -125,6 +126,8 @@ internal sealed partial class MainViewModel : ObservableValue
         // A stored code that matches no entry, such as "nl", selects the first entry, "Detect
         // automatically".
         SelectedLanguage = Languages.FirstOrDefault(item => item.Code == settings.Language) ?? Languages[0];
+        Conversations.CollectionChanged += (_, _) => { Changed(nameof(HasConversations)); Changed(nameof(HistoryStatus)); };
+        ContextFolders.CollectionChanged += (_, _) => Changed(nameof(HasContextFolders));
     }
 
     public string ModelDirectory { get => _modelDirectory; set => Set(ref _modelDirectory, value); }
@@ -133,6 +136,8 @@ internal sealed partial class MainViewModel : ObservableValue
     public DeviceChoice? SelectedMicrophone { get => _selectedMicrophone; set => Set(ref _selectedMicrophone, value); }
     public LanguageChoice SelectedLanguage { get => _selectedLanguage; set => Set(ref _selectedLanguage, value); }
     public bool ShowCaptions { get => _showCaptions; set => Set(ref _showCaptions, value); }
+    /// <summary>The live transcript scrolls to the newest row only while this is on.</summary>
+    public bool FollowCaptions { get => _followCaptions; set => Set(ref _followCaptions, value); }
     public string Status { get => _status; set => Set(ref _status, value); }
     public string ErrorMessage { get => _errorMessage; set => Set(ref _errorMessage, value); }
     public string SaveStatus { get => _saveStatus; set => Set(ref _saveStatus, value); }
@@ -181,7 +186,14 @@ internal sealed partial class MainViewModel : ObservableValue
         Phase is RecordingPhase.Starting or RecordingPhase.Stopping or RecordingPhase.Saving
             ? Visibility.Visible : Visibility.Collapsed;
 
+    public Visibility StartVisibility => Phase == RecordingPhase.Idle ? Visibility.Visible : Visibility.Collapsed;
+    public Visibility StopVisibility => Phase == RecordingPhase.Recording ? Visibility.Visible : Visibility.Collapsed;
+    public Visibility ListeningVisibility => StopVisibility;
+    public Visibility RetryVisibility => HasUnsavedResult ? Visibility.Visible : Visibility.Collapsed;
+
     public Visibility EmptyVisibility => Captions.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+    public Visibility CaptionListVisibility => Captions.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
+    public Visibility TranscriptCountVisibility => CaptionListVisibility;
     /// <summary>
     /// 0 rows gives an empty label, 1 gives "1 turn" and 3 gives "3 turns".
     /// </summary>
@@ -275,6 +287,8 @@ internal sealed partial class MainViewModel : ObservableValue
     private void UpdateCaptionPresentation()
     {
         Changed(nameof(EmptyVisibility));
+        Changed(nameof(CaptionListVisibility));
+        Changed(nameof(TranscriptCountVisibility));
         Changed(nameof(TurnCountLabel));
         var latest = Captions.LastOrDefault();
         if (latest is null) return;
@@ -302,6 +316,10 @@ internal sealed partial class MainViewModel : ObservableValue
         Changed(nameof(CanRetrySave));
         Changed(nameof(CanOpenTranscript));
         Changed(nameof(TransitionVisibility));
+        Changed(nameof(StartVisibility));
+        Changed(nameof(StopVisibility));
+        Changed(nameof(ListeningVisibility));
+        Changed(nameof(RetryVisibility));
     }
 
     /// <summary>
@@ -474,20 +492,30 @@ internal sealed partial class MainViewModel : ObservableValue
 
     public string LicenseStatus { get => _licenseStatus; set => Set(ref _licenseStatus, value); }
     /// <summary>
-    /// Besides the shared flags, it also feeds CanCancelDownload and CanBeginAnalysis, which
-    /// RefreshState does not cover.
+    /// Besides the shared flags, it also feeds CanCancelDownload, CanBeginAnalysis and the storage
+    /// column's button visibilities, which RefreshState does not cover.
     /// </summary>
     public bool IsDownloading
     {
         get => _isDownloading;
-        set { if (Set(ref _isDownloading, value)) { RefreshState(); Changed(nameof(CanCancelDownload)); Changed(nameof(CanBeginAnalysis)); } }
+        set { if (Set(ref _isDownloading, value)) { RefreshState(); Changed(nameof(CanCancelDownload)); Changed(nameof(CanBeginAnalysis)); Changed(nameof(BusyButtonVisibility)); Changed(nameof(ReadyButtonVisibility)); Changed(nameof(CancelVisibility)); } }
     }
     public bool CanCancelDownload => IsDownloading;
+    /// <summary>"Prepare selected" shows while no download runs; "Preparing…", Cancel and the progress bar while one runs.</summary>
+    public Visibility BusyButtonVisibility => IsDownloading ? Visibility.Collapsed : Visibility.Visible;
+    public Visibility ReadyButtonVisibility => IsDownloading ? Visibility.Visible : Visibility.Collapsed;
+    public Visibility CancelVisibility => ReadyButtonVisibility;
     public string DownloadStatus { get => _downloadStatus; set => Set(ref _downloadStatus, value); }
     public string ModelStorageStatus { get => _modelStorageStatus; set => Set(ref _modelStorageStatus, value); }
     public string HistoryQuery { get => _historyQuery; set => Set(ref _historyQuery, value); }
     public SavedConversation? SelectedConversation
-    { get => _selectedConversation; set => Set(ref _selectedConversation, value); }
+    { get => _selectedConversation; set { if (Set(ref _selectedConversation, value)) Changed(nameof(CanMutateHistory)); } }
+    public bool CanMutateHistory => SelectedConversation is not null;
+    public bool HasConversations => Conversations.Count > 0;
+    /// <summary>How many conversations the list holds, or why it holds none.</summary>
+    public string HistoryStatus => HasConversations
+        ? $"{Conversations.Count} saved {(Conversations.Count == 1 ? "conversation" : "conversations")}"
+        : string.IsNullOrWhiteSpace(HistoryQuery) ? "No saved conversations yet." : "No saved conversations match the search.";
     public string HistoryMarkdown { get => _historyMarkdown; set => Set(ref _historyMarkdown, value); }
     public string NotesMarkdown { get => _notesMarkdown; set => Set(ref _notesMarkdown, value); }
     public CompletedNotesResult? SelectedNotesResult
@@ -501,7 +529,9 @@ internal sealed partial class MainViewModel : ObservableValue
     /// <summary>
     /// Busy analysis locks model management and library edits but not recording.
     /// </summary>
-    public bool AnalysisBusy { get => _analysisBusy; set { if (Set(ref _analysisBusy, value)) { Changed(nameof(CanManageModels)); Changed(nameof(CanEditLibrary)); } } }
+    public bool AnalysisBusy { get => _analysisBusy; set { if (Set(ref _analysisBusy, value)) { Changed(nameof(CanManageModels)); Changed(nameof(CanEditLibrary)); Changed(nameof(CanMutateAnalysis)); Changed(nameof(AnalysisProgressVisibility)); } } }
+    public bool CanMutateAnalysis => AnalysisBusy;
+    public Visibility AnalysisProgressVisibility => AnalysisBusy ? Visibility.Visible : Visibility.Collapsed;
     public bool CanManageModels => CanConfigure && !AnalysisBusy;
     /// <summary>
     /// Closing and initializing also gate library edits and analysis, so both need notices beyond
@@ -512,6 +542,7 @@ internal sealed partial class MainViewModel : ObservableValue
     public bool CanEditLibrary => !AnalysisBusy && !IsClosing && !IsInitializing;
     public bool CanBeginAnalysis => !IsClosing && !IsDownloading && !IsInitializing;
     public ContextRow? SelectedContext { get => _selectedContext; set => Set(ref _selectedContext, value); }
+    public bool HasContextFolders => ContextFolders.Count > 0;
     public string ContextQuery { get => _contextQuery; set => Set(ref _contextQuery, value); }
     public string ContextResults { get => _contextResults; set => Set(ref _contextResults, value); }
     public string OverlayTranslation { get => _overlayTranslation; set => Set(ref _overlayTranslation, value); }

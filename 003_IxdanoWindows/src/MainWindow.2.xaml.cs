@@ -1351,13 +1351,14 @@ public partial class MainWindow : Window
             // Recording, are dropped.
             if (!ReferenceEquals(_session, session) ||
                 _viewModel.Phase is not (RecordingPhase.Starting or RecordingPhase.Recording)) return;
-            // Measured before the caption is applied: auto-scroll follows only if the view was
-            // within 24 pixels of the bottom, so a user reading older rows is not pulled away.
+            // Measured before the caption is applied: auto-scroll follows only while "Follow newest
+            // captions" is on and the view was within 24 pixels of the bottom, so a user reading
+            // older rows is not pulled away.
             var shouldFollow = TranscriptScroll.VerticalOffset >= TranscriptScroll.ScrollableHeight - 24;
             _viewModel.ApplyCaption(caption);
             _translationQueue?.Enqueue(caption);
             Checkpoint(session);
-            if (shouldFollow) TranscriptScroll.ScrollToEnd();
+            if (shouldFollow && _viewModel.FollowCaptions) TranscriptScroll.ScrollToEnd();
             _captionWindow.ScrollToLatest();
         }, DispatcherPriority.Background);
 

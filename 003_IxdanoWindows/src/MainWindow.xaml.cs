@@ -52,6 +52,9 @@ internal sealed class CaptionRow
     public string Speaker =>
         _caption.Speaker ?? "";
 
+    public string LanguageLabel =>
+        _caption.Language;
+
     /// <summary>
     /// Collapsed for a null, empty or whitespace speaker, while Speaker itself returns an empty
     /// string for null.
@@ -97,6 +100,7 @@ internal sealed class CaptionRow
         Changed(nameof(IsFinal));
         Changed(nameof(Timestamp));
         Changed(nameof(DraftLabel));
+        Changed(nameof(LanguageLabel));
         Changed(nameof(Speaker));
         Changed(nameof(SpeakerVisibility));
     }

@@ -72,7 +72,7 @@ public static partial class MarkdownTranscript
     /// <summary>
     /// Whole seconds only: 3725 seconds gives 1h 2m 5s, 125 gives 2m 5s, 45 gives 45s.
     /// </summary>
-    private static string FormatDuration(TimeSpan duration)
+    public static string FormatDuration(TimeSpan duration)
     {
         var seconds = (long)duration.TotalSeconds;
         if (seconds < 3600)
