@@ -10,9 +10,23 @@ namespace Ixdano.Windows;
 
 public partial class App : Application
 {
+    /// <summary>Held for the app's lifetime, so a second launch finds it taken.</summary>
+    private Mutex? _instance;
+
+    /// <summary>
+    /// A second launch asks the running instance to show its window and exits, so only one tray
+    /// icon and one hotkey registration exist.
+    /// </summary>
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
+        _instance = new Mutex(true, @"Local\Ixdano.Windows.SingleInstance", out bool first);
+        if (!first)
+        {
+            DesktopIntegration.ShowRunningInstance();
+            Shutdown();
+            return;
+        }
         new MainWindow().Show();
     }
 }

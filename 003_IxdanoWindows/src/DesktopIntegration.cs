@@ -95,6 +95,9 @@ internal sealed partial class DesktopIntegration : IDisposable
     [DllImport("user32.dll")]
     private static extern bool PostMessage(nint hwnd, uint message, nint wParam, nint lParam);
 
+    [DllImport("user32.dll")]
+    private static extern bool AllowSetForegroundWindow(int processId);
+
     private readonly nint _window;
     private readonly HwndSource _source;
     private readonly uint _taskbarCreated;
@@ -127,7 +130,7 @@ internal sealed partial class DesktopIntegration : IDisposable
         // The taskbar broadcasts TaskbarCreated when it is rebuilt. The other registered message
         // lets any process that posts it bring this window forward.
         _taskbarCreated = RegisterWindowMessage("TaskbarCreated");
-        _showMessage = RegisterWindowMessage("Ixdano.Windows.ShowMainWindow.v1");
+        _showMessage = RegisterWindowMessage(ShowMessageName);
         // Flags 7 marks Callback, Icon and Tooltip as valid fields. LoadImage reads the .ico from
         // the app's Assets folder as a 32×32 icon loaded from file.
         _icon = new()
@@ -168,6 +171,19 @@ internal sealed partial class DesktopIntegration : IDisposable
         _source.AddHook(WindowMessage);
     }
 
+    private const string ShowMessageName = "Ixdano.Windows.ShowMainWindow.v1";
+
+    /// <summary>
+    /// Called by a second launch: posts the show message to every top-level window, hidden ones
+    /// included, so the running instance's hook brings its window forward, which this foreground
+    /// process allows.
+    /// </summary>
+    public static void ShowRunningInstance()
+    {
+        AllowSetForegroundWindow(-1);
+        PostMessage(0xffff, RegisterWindowMessage(ShowMessageName), 0, 0);
+    }
+
     public void UpdateStatus(string status)
     {
         // Caps the tooltip at 127 characters so it fits the 128-character field with its
@@ -176,7 +192,7 @@ internal sealed partial class DesktopIntegration : IDisposable
             ("Ixdano · " + status)[
                 ..Math.Min(
                     127,
-                    status.Length + 10
+                    status.Length + 9
                 )
             ];
         Shell_NotifyIcon(1, ref _icon);

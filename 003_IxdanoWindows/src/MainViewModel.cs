@@ -67,6 +67,7 @@ internal sealed partial class MainViewModel : ObservableValue
     private string _overlaySpeaker = "";
     private string _modelStorageStatus = "";
     private string _apiKeyStatus = "No cloud API key configured.";
+    private string _trayStatus = "";
 
     public ObservableCollection<DeviceChoice> Devices { get; } = [];
     public ObservableCollection<CaptionRow> Captions { get; } = [];
@@ -549,6 +550,7 @@ internal sealed partial class MainViewModel : ObservableValue
     public string OverlayTranslationStatus { get => _overlayTranslationStatus; set => Set(ref _overlayTranslationStatus, value); }
     public string OverlaySpeaker { get => _overlaySpeaker; set => Set(ref _overlaySpeaker, value); }
     public string ApiKeyStatus { get => _apiKeyStatus; set => Set(ref _apiKeyStatus, value); }
+    public string TrayStatus { get => _trayStatus; set => Set(ref _trayStatus, value); }
 
     /// <summary>
     /// Newest results go first. Selecting one also shows its markdown through SelectedNotesResult.

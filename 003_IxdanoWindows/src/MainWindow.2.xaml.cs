@@ -739,15 +739,18 @@ public partial class MainWindow : Window
             await RefreshHistoryAsync();
         };
         // Tray and hotkey setup needs a window handle, which exists only after SourceInitialized.
-        // A failure there is shown without stopping startup.
+        // The loaded launch-at-sign-in value is applied here once. A failure there is shown
+        // without stopping startup.
         SourceInitialized += (_, _) =>
         {
             try
             {
+                DesktopIntegration.SetLaunchAtSignIn(settings.LaunchAtSignIn);
                 _desktop = new(this, ShowMainWindow, ToggleRecording, BuildTrayMenu);
                 _desktop.SetHotkey(settings.HotkeyEnabled);
+                UpdateTrayStatus();
             }
-            catch (Exception exception) { _viewModel.ErrorMessage = exception.Message; }
+            catch (Exception exception) { _viewModel.ErrorMessage = exception.Message; UpdateTrayStatus(exception.Message); }
         };
     }
 
@@ -824,6 +827,14 @@ public partial class MainWindow : Window
         UpdateCaptionVisibility();
         _setupWindow.Activate();
     }
+
+    /// <summary>
+    /// The tray line in Settings: whether the tray icon exists, then the shortcut's state or why
+    /// it could not be registered.
+    /// </summary>
+    private void UpdateTrayStatus(string? error = null) => _viewModel.TrayStatus = _desktop is null
+        ? ("Tray icon off. " + error).Trim()
+        : "Tray icon on. " + (error ?? (_viewModel.HotkeyEnabled ? "Shortcut on: Ctrl + Alt + S starts or stops recording." : "Shortcut off."));
 
     private void ShowMainWindow()
     {
@@ -1670,14 +1681,20 @@ public partial class MainWindow : Window
             if (e.PropertyName == nameof(_viewModel.LaunchAtSignIn))
                 DesktopIntegration.SetLaunchAtSignIn(_viewModel.LaunchAtSignIn);
             if (e.PropertyName == nameof(_viewModel.HotkeyEnabled))
+            {
                 _desktop?.SetHotkey(_viewModel.HotkeyEnabled);
+                UpdateTrayStatus();
+            }
             if (e.PropertyName == nameof(_viewModel.Status)) _desktop?.UpdateStatus(_viewModel.Status);
         }
         catch (Exception exception)
         {
             // A hotkey that failed to register is switched off, so the checkbox matches reality.
             if (e.PropertyName == nameof(_viewModel.HotkeyEnabled))
+            {
                 _viewModel.HotkeyEnabled = false;
+                UpdateTrayStatus(exception.Message);
+            }
             _viewModel.ErrorMessage = exception.Message;
         }
         if (e.PropertyName is nameof(_viewModel.SpeechModelId) or nameof(_viewModel.SpeechEngine) or
