@@ -6,5 +6,5 @@ namespace Ixdano.Services;
 public sealed record SavedConversation(string Path, string Title, DateTimeOffset StartedAt, RecordingResult Recording, string Markdown, string? Fingerprint, string NotesMarkdown)
 {
     /// <summary>The recording's length as the saved transcript's Duration line shows it.</summary>
-    public string DurationLabel => MarkdownTranscript.FormatDuration(Recording.EndedAt > Recording.StartedAt ? Recording.EndedAt - Recording.StartedAt : TimeSpan.Zero);
+    public string DurationLabel => MarkdownTranscript.FormatDuration(Recording.EndedAt - Recording.StartedAt);
 }

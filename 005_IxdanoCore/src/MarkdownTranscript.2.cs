@@ -70,11 +70,12 @@ public static partial class MarkdownTranscript
     }
 
     /// <summary>
-    /// Whole seconds only: 3725 seconds gives 1h 2m 5s, 125 gives 2m 5s, 45 gives 45s.
+    /// Whole seconds only: 3725 seconds gives 1h 2m 5s, 125 gives 2m 5s, 45 gives 45s. A negative
+    /// duration (an end before the start) is shown as 0s.
     /// </summary>
     public static string FormatDuration(TimeSpan duration)
     {
-        var seconds = (long)duration.TotalSeconds;
+        var seconds = Math.Max(0, (long)duration.TotalSeconds);
         if (seconds < 3600)
         {
             return seconds < 60 ? $"{seconds}s" : $"{seconds / 60}m {seconds % 60}s";

@@ -15,15 +15,12 @@ public static partial class MarkdownTranscript
         ArgumentNullException.ThrowIfNull(recording);
         // Blank captions are skipped and are left out of the segment count.
         var captions = recording.Captions.Where(static c => !string.IsNullOrWhiteSpace(c.Text)).ToArray();
-        var duration = recording.EndedAt - recording.StartedAt;
-        // An end before the start is shown as 0s instead of a negative duration.
-        if (duration < TimeSpan.Zero) duration = TimeSpan.Zero;
 
         var sb = new StringBuilder("# Meeting Transcription\n\n");
         sb.Append("**Date:** ")
           .Append(recording.StartedAt.ToString("MMMM d, yyyy 'at' HH:mm zzz", CultureInfo.InvariantCulture))
           .Append("\n\n");
-        sb.Append("**Duration:** ").Append(FormatDuration(duration)).Append("\n\n");
+        sb.Append("**Duration:** ").Append(FormatDuration(recording.EndedAt - recording.StartedAt)).Append("\n\n");
         sb.Append("**Total segments:** ").Append(captions.Length.ToString(CultureInfo.InvariantCulture)).Append("\n\n");
         sb.Append("---\n\n");
 
