@@ -6,9 +6,9 @@
  * while loading, then 200), POST /apply-template, /tokenize and /completion. Tokens are the word
  * and punctuation runs of the text. Every answer is computed from the prompt: meeting notes under
  * the headings the prompt requests, built from the turns of the source material and citing each
- * by the turn ID ([T1]) that heads it; a file summary made of the file's first words; a translation that is the current
- * turn's text marked with the target language code. It exits by itself after a minute without
- * requests.
+ * by the turn ID ([T1]) that heads it; a file summary made of the file's first words; a
+ * translation that is the current turn's text marked with the target language code. It exits by
+ * itself after a minute without requests.
  */
 using System.Globalization;
 using System.Net;
@@ -196,9 +196,9 @@ internal static class Program
     /// <summary>
     /// Notes under the requested headings. Lines already under one of those headings (earlier
     /// notes being combined) stay under it; other lines are speech, cited with the turn ID that
-    /// heads them (a header without an ID gives no citation): their first sentence goes to the first heading, questions to the
-    /// question heading (with a suggestion under the follow-up heading), and sentences that
-    /// decide or commit to the decision and action headings.
+    /// heads them (a header without an ID gives no citation): their first sentence goes to the
+    /// first heading, questions to the question heading (with a suggestion under the follow-up
+    /// heading), and sentences that decide or commit to the decision and action headings.
     /// </summary>
     private static string Notes(string[] headings, string source)
     {
