@@ -30,7 +30,7 @@ public static class VocabularyPostCorrector
     /// <summary>
     /// Offsets into the input text of a word's core, excluding surrounding punctuation, with its
     /// normalized key and whether a sentence-boundary mark follows the core within the same
-    /// whitespace-delimited chunk.
+    /// whitespace-delimited chunk, or a line break follows the chunk.
     /// </summary>
     private sealed record Token(int CoreStart, int CoreEnd, string Norm, bool HasTrailingSentencePunctuation);
 
@@ -349,9 +349,10 @@ public static class VocabularyPostCorrector
                     // Punctuation is metadata on its token, not a separate empty token.
                     // This keeps window sizes and byte coalescing deterministic.
                     var hasBoundary = false;
-                    // Only the characters after the core are scanned, so the ")," in that example
-                    // still sets the flag once the comma is reached.
-                    for (var i = end; i < tokenEnd; i++)
+                    // The characters after the core and the whitespace after the chunk are scanned,
+                    // so the ")," in that example still sets the flag once the comma is reached,
+                    // and a line break after the chunk sets it too.
+                    for (var i = end; i < text.Length && (i < tokenEnd || char.IsWhiteSpace(text[i])); i++)
                     {
                         switch (text[i])
                         {

@@ -50,4 +50,10 @@ public sealed class TranscriptRulesTests
         Assert.Contains("**10:00:07**  \nOK\n\n", markdown);
         Assert.Contains("**10:00:08**  \nAdiós\n\n---\n\n*Transcribed by Ixdano*\n", markdown);
     }
+
+    [Theory]
+    [InlineData("Call Jean Pierre today.", "Call Jeanpierre today.")]
+    [InlineData("Call Jean\nPierre today.", "Call Jean\nPierre today.")]
+    public void VocabularyCorrectsAMisheardTermWithinOneLineOnly(string text, string expected) =>
+        Assert.Equal(expected, VocabularyPostCorrector.Apply(text, ["Jeanpierre"]));
 }
