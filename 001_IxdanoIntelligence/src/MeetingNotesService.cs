@@ -4,9 +4,9 @@
  * one remains. GenerateAsync runs this per turn and then reduces the validated notes, while
  * SummarizeFileAsync reduces one file's text and then rejects output that is too long or copies
  * the file. Every completion goes through ValidateOutput. Meeting pieces also go through
- * ValidateNotes, which replaces each [T1] or time citation with the full turn reference it
- * resolves to, or throws. All requests share the same system boundary text, JSON user envelope and
- * budgets.
+ * ValidateNotes, which replaces each [T1], time or speaker-and-time citation with the full turn
+ * reference it resolves to, or throws. All requests share the same system boundary text, JSON
+ * user envelope and budgets.
  */
 using System.Text;
 using System.Text.Json;
@@ -338,11 +338,11 @@ public sealed class MeetingNotesService
         string output, IReadOnlyDictionary<string, string> allowed)
     {
         string text = ValidateOutput(output);
-        // Matches every bracket that begins, after optional spaces and commas, with T and a digit
-        // or with a time such as 9:30, and runs to a closing bracket or to the end of the line.
-        // Other brackets are left as they are.
+        // Matches every bracket that begins, after optional spaces and commas, with T and a digit,
+        // with a time such as 9:30 or with a speaker, a pipe and a time, and runs to a closing
+        // bracket or to the end of the line. Other brackets are left as they are.
         return Regex.Replace(text,
-            @"\[\s*(?:,\s*)*(?:T\d|\d{1,2}:\d{2})[^\]\r\n]*(?:\]|(?=\r|\n|$))",
+            @"\[\s*(?:,\s*)*(?:T\d|\d{1,2}:\d{2}|[^\[\]|\r\n]+\|\s*\d{1,2}:\d{2})[^\]\r\n]*(?:\]|(?=\r|\n|$))",
             match =>
             {
                 string value = match.Value;
@@ -371,12 +371,13 @@ public sealed class MeetingNotesService
                     // A lone time is accepted only if exactly one distinct allowed reference, with
                     // spaces removed, ends with a pipe, that time and a closing bracket. For
                     // example, with [Host | 10:02] and [Guest | 10:05], the item 10:02 resolves to
-                    // the first; if both were at 10:02, it would throw.
-                    if (exact is null && parts.Length == 1 && !parts[0].StartsWith('T'))
+                    // the first; if both were at 10:02, it would throw. A speaker and a time must
+                    // equal one allowed reference once spaces are removed.
+                    if (exact is null && (parts.Length == 2 || !parts[0].StartsWith('T')))
                     {
                         string[] unique = allowed.Values.Where(candidate => candidate
                             .Replace(" ", "", StringComparison.Ordinal)
-                            .EndsWith("|" + parts[0] + "]", StringComparison.Ordinal)).Distinct().ToArray();
+                            .EndsWith((parts.Length == 1 ? "|" : "[") + reference + "]", StringComparison.Ordinal)).Distinct().ToArray();
                         if (unique.Length == 1)
                         {
                             exact = unique[0];

@@ -33,6 +33,8 @@ public sealed class IntelligenceFaultTests(IntelligenceLlamaFixture fixture) : I
     [InlineData("Asked about tests [10:05:00].", "Asked about tests [Guest | 10:05:00].")]
     [InlineData("Ship on Friday [T9].", null)]
     [InlineData("Someone spoke [10:02:00].", null)]
+    [InlineData("Asked about tests [Guest | 10:02:00].", "Asked about tests [Guest | 10:02:00].")]
+    [InlineData("Promised a demo [Ghost | 10:02:00].", null)]
     public void NotesCitationsResolveToTurnsOrAreRefused(string output, string? expected)
     {
         var allowed = new Dictionary<string, string>
