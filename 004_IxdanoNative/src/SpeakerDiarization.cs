@@ -217,10 +217,6 @@ public sealed class OfflineSpeakerDiarizer : IDisposable
         public float Start;
         public float End;
         public int Speaker;
-        /// <summary>
-        /// Confidence is never read but keeps the struct size equal to the native stride.
-        /// </summary>
-        public float Confidence;
     }
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]

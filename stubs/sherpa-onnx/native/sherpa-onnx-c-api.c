@@ -75,12 +75,11 @@ typedef struct {
   SherpaOnnxFastClusteringConfig clustering;
 } SherpaOnnxOfflineSpeakerDiarizationConfig;
 
-/* Read by the caller as a packed array: start, end, speaker and a confidence. */
+/* Read by the caller as a packed array of start, end and speaker. */
 typedef struct {
   float start;
   float end;
   int32_t speaker;
-  float confidence;
 } SherpaOnnxOfflineSpeakerDiarizationSegment;
 
 /* ---- shared helpers ---- */
@@ -323,7 +322,7 @@ SherpaOnnxOfflineSpeakerDiarizationProcessWithCallback(
   double *pitch = calloc(total_frames / 2 + 1, sizeof(double));
   double *weight = calloc(total_frames / 2 + 1, sizeof(double));
   int32_t *cluster = calloc(total_frames / 2 + 1, sizeof(int32_t));
-  int64_t start = -1, last = -1, voiced = 0, crossings = 0, counted = 0;
+  int64_t start = -1, last = -1, crossings = 0, counted = 0;
   for (int64_t frame = 0; frame <= total_frames; frame++) {
     const float *at = samples + frame * FRAME_SAMPLES;
     int length = frame == total_frames ? 0
@@ -334,7 +333,6 @@ SherpaOnnxOfflineSpeakerDiarizationProcessWithCallback(
       int32_t i = result->count++;
       result->segments[i].start = start * 0.02f;
       result->segments[i].end = (last + 1) * 0.02f;
-      result->segments[i].confidence = (float)voiced / (last + 1 - start);
       pitch[i] = log2((crossings + 1) * 16000.0 / (2.0 * counted));
       weight[i] = counted;
       cluster[i] = i;
@@ -342,11 +340,10 @@ SherpaOnnxOfflineSpeakerDiarizationProcessWithCallback(
       if (callback != NULL && callback((int32_t)frame, (int32_t)total_frames, arg) != 0) break;
     }
     if (!is_voiced) continue;
-    if (start < 0) start = frame, voiced = crossings = counted = 0;
+    if (start < 0) start = frame, crossings = counted = 0;
     for (int k = 1; k < length; k++) crossings += (at[k - 1] < 0) != (at[k] < 0);
     counted += length;
     last = frame;
-    voiced++;
   }
 
   /* Clusters are named by their lowest stretch index; centroids are duration-weighted pitches. */
