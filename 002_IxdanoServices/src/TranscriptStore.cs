@@ -185,11 +185,16 @@ public sealed partial class TranscriptStore
         var notes = Normalize(notesMarkdown).Trim();
         if (notes.Contains(TranscriptDivider, StringComparison.Ordinal))
             throw new InvalidDataException("Notes must not include a second transcript section.");
-        // A heading is added only when the notes do not already begin with one.
+        // A heading is added only when the notes do not already begin with one; a heading they
+        // bring gets the blank line after it that Split expects.
         if (!notes.StartsWith("## Meeting Notes\n", StringComparison.Ordinal)
             && notes != "## Meeting Notes")
         {
             notes = "## Meeting Notes\n\n" + notes;
+        }
+        else if (!notes.StartsWith("## Meeting Notes\n\n", StringComparison.Ordinal))
+        {
+            notes = notes.Insert("## Meeting Notes".Length, "\n");
         }
 
         var combined = parts.Header + notes

@@ -39,6 +39,8 @@ public sealed class HistoryAndRecoveryTests : IDisposable
         Assert.Equal("## Meeting Notes\n\nDecision: ship it", notes.NotesMarkdown);
         Assert.Equal(Shape(recording), Shape(notes.Recording));
         Assert.Equal(2, (await store.ListAsync("budget")).Count);
+        var headed = await store.ReadAsync(await store.SaveNotesAsync(listed, "## Meeting Notes\nDecision: ship it"));
+        Assert.Equal(notes.NotesMarkdown, headed.NotesMarkdown);
     }
 
     [Fact]
