@@ -3,7 +3,10 @@
  */
 namespace Ixdano.Core;
 
-public sealed partial record CaptionUpdate(
+/// <summary>
+/// One recognized turn; updates sharing a TurnId revise the same caption.
+/// </summary>
+public sealed record CaptionUpdate(
     Guid TurnId,
     TimeSpan Offset,
     string Text,
