@@ -4,7 +4,10 @@
  */
 namespace Ixdano.Core;
 
-public sealed partial record RecordingResult(
+/// <summary>
+/// Outcome of one recording; captions are kept even when Error is set.
+/// </summary>
+public sealed record RecordingResult(
     DateTimeOffset StartedAt,
     DateTimeOffset EndedAt,
     IReadOnlyList<CaptionUpdate> Captions,
