@@ -104,11 +104,11 @@ public sealed partial class TranscriptStore
             // used.
             if (!body.EndsWith("\n\n", StringComparison.Ordinal))
                 throw new InvalidDataException("A transcript row is incomplete.");
-            var html = body[..^2];
+            var speech = body[..^2];
             string? translated = null;
-            if (html.StartsWith("> ", StringComparison.Ordinal))
+            if (speech.StartsWith("> ", StringComparison.Ordinal))
             {
-                var lines = html.Split('\n');
+                var lines = speech.Split('\n');
                 var quoted = lines.TakeWhile(
                     line => line.StartsWith("> ", StringComparison.Ordinal)).ToArray();
                 // A translated row is quoted original lines, one empty line, then non-blank
@@ -120,7 +120,7 @@ public sealed partial class TranscriptStore
                         "A translated row has no complete original speech and translation.");
                 }
 
-                html = string.Join('\n', quoted.Select(line => line[2..]));
+                speech = string.Join('\n', quoted.Select(line => line[2..]));
                 translated = string.Join('\n', lines.Skip(quoted.Length + 1));
             }
 
@@ -137,18 +137,18 @@ public sealed partial class TranscriptStore
                 offset += TimeSpan.FromDays(1);
             last = offset;
             // Rows with blank speech still advance the clock but produce no caption.
-            if (!string.IsNullOrWhiteSpace(html))
+            if (!string.IsNullOrWhiteSpace(speech))
             {
                 // The ID is derived from the full path and row index, so rereading the same file
                 // gives the same caption IDs.
                 var id = new Guid(SHA256.HashData(Encoding.UTF8.GetBytes(path + "\0" + index))[..16]);
-                updates.Add(new(id, offset, html, true,
+                updates.Add(new(id, offset, speech, true,
                     match.Groups[3].Success ? match.Groups[3].Value : "unknown",
                     match.Groups[2].Success ? match.Groups[2].Value : null));
                 if (translated is not null)
                 {
                     translations.Add(new(
-                        id, html, translated, "unknown"));
+                        id, speech, translated, "unknown"));
                 }
             }
         }
