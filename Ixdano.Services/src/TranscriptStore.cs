@@ -298,18 +298,18 @@ public sealed partial class TranscriptStore
         var normalized = text.Replace(" at ", " ", StringComparison.Ordinal);
         if (DateTimeOffset.TryParse(
             normalized, CultureInfo.InvariantCulture,
-            DateTimeStyles.AllowWhiteSpaces, out var invariant)
+            DateTimeStyles.AllowWhiteSpaces, out var parsed)
             || DateTimeOffset.TryParse(
                 normalized, CultureInfo.CurrentCulture,
-                DateTimeStyles.AllowWhiteSpaces, out invariant))
+                DateTimeStyles.AllowWhiteSpaces, out parsed))
         {
-            return invariant;
+            return parsed;
         }
         var name = Path.GetFileNameWithoutExtension(path);
         if (name.StartsWith("transcript_", StringComparison.Ordinal)
             && name.Length >= 28
-            && DateTime.TryParseExact(name.Substring(11, 17), "yyyy-MM-dd_HHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var filename))
-            return new DateTimeOffset(filename);
+            && DateTime.TryParseExact(name.Substring(11, 17), "yyyy-MM-dd_HHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var fileDate))
+            return new DateTimeOffset(fileDate);
         return new DateTimeOffset(File.GetLastWriteTime(path));
     }
 
