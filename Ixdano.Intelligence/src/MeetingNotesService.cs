@@ -76,24 +76,24 @@ public sealed class MeetingNotesService
         var references = transcript.Turns.ToDictionary(turn => turn.Id, turn => turn.Reference);
         // Holds one validated note per piece, in turn order. With no turns, or only empty turn
         // texts, it stays empty and ReduceAsync throws.
-        var refs = new List<string>();
+        var pieceNotes = new List<string>();
         foreach (TranscriptTurn turn in transcript.Turns)
         {
             string line = "[" + turn.Id + "] " + turn.Reference + "\n";
             // The header names the turn's ID beside its reference. It is part of every measured
             // request, so SplitAsync leaves room for it in each piece of a long turn.
             var request = (string piece) => Request(MeetingTask, line + piece, background);
-            foreach (var normal in await SplitAsync(turn.Text, request, cancellationToken).ConfigureAwait(false))
+            foreach (var piece in await SplitAsync(turn.Text, request, cancellationToken).ConfigureAwait(false))
             {
-                string note = await runtime.GenerateAsync(request(normal), cancellationToken).ConfigureAwait(false);
+                string note = await runtime.GenerateAsync(request(piece), cancellationToken).ConfigureAwait(false);
                 // Citations are checked only against turns whose reference or bracketed ID appears
                 // in the header or this piece, and they are written out as full references before
                 // reduction.
-                refs.Add(ValidateNotes(note, AllowedReferences(line + normal, references)));
+                pieceNotes.Add(ValidateNotes(note, AllowedReferences(line + piece, references)));
             }
         }
         // Because references is null, the combined notes get only the generic output checks.
-        string raw = await ReduceAsync(refs, MeetingTask, background, null, cancellationToken).ConfigureAwait(false);
+        string raw = await ReduceAsync(pieceNotes, MeetingTask, background, null, cancellationToken).ConfigureAwait(false);
         // The context matches are copied into the result, and a null context becomes an empty
         // collection.
         return new MeetingNotes(raw, DateTimeOffset.Now, transcript.Fingerprint, transcript.SegmentCount, [.. context ?? []]);
