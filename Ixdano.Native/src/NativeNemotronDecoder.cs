@@ -76,7 +76,7 @@ internal sealed class NativeNemotronDecoder : INemotronDecoder, IDisposable
         // The model expects 16 kHz input with 80-dimension features; Accept passes the same fixed
         // rate.
         var config = new SherpaOnnx.OnlineRecognizerConfig();
-        config.FeatConfig.SampleRate = 16_000;
+        config.FeatConfig.SampleRate = Pcm16kConverter.OutputSampleRate;
         config.FeatConfig.FeatureDim = 80;
         config.ModelConfig.Transducer.Encoder = Path.Combine(modelDirectory, "encoder.int8.onnx");
         config.ModelConfig.Transducer.Decoder = Path.Combine(modelDirectory, "decoder.int8.onnx");
@@ -125,7 +125,7 @@ internal sealed class NativeNemotronDecoder : INemotronDecoder, IDisposable
     public bool IsEndpoint => SherpaOnnxOnlineStreamIsEndpoint(recognizer, stream) != 0;
 
     public void Accept(float[] samples) =>
-        SherpaOnnxOnlineStreamAcceptWaveform(stream, 16_000, samples, samples.Length);
+        SherpaOnnxOnlineStreamAcceptWaveform(stream, Pcm16kConverter.OutputSampleRate, samples, samples.Length);
 
     public void Decode() => SherpaOnnxDecodeOnlineStream(recognizer, stream);
 
