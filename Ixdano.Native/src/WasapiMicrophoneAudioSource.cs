@@ -394,7 +394,7 @@ public sealed class WasapiMicrophoneAudioSource : Core.IAudioSource, IAsyncDispo
 
     private static long Qpc100ns()
     {
-        const double ticksTo100Ns = 10_000_000d / 1.0;
+        const double ticksTo100Ns = 10_000_000d;
         // Scales Stopwatch ticks to 100-ns units, the scale the timeline compares with packet QPC
         // positions.
         return (long)(System.Diagnostics.Stopwatch.GetTimestamp() * (ticksTo100Ns / System.Diagnostics.Stopwatch.Frequency));
