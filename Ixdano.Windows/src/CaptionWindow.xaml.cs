@@ -12,7 +12,7 @@ namespace Ixdano.Windows;
 
 /// <summary>The floating caption window. Dragging the header moves the window; closing it hides it
 /// unless the app is shutting down.</summary>
-public partial class CaptionWindow
+public partial class CaptionWindow : Window
 {
     public event Action? HideRequested;
 

@@ -1,7 +1,0 @@
-using System.Windows;
-
-namespace Ixdano.Windows;
-
-public partial class CaptionWindow : Window
-{
-}
