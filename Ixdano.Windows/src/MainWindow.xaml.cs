@@ -191,7 +191,7 @@ public partial class MainWindow : Window
             // With speaker labels on, the loopback source is wrapped so samples are buffered for
             // diarization after stop. _speakerAudio is later taken by IdentifySpeakersAsync.
             _speakerAudio = settings.SpeakerLabels ? new SpeakerAudioSource(loopback) : null;
-            IAudioSource source = (IAudioSource?)_speakerAudio ?? loopback;
+            IAudioSource source = _speakerAudio ?? loopback;
             return new RecordingSession(source, recognizer);
         }
         catch
@@ -1028,7 +1028,7 @@ public partial class MainWindow : Window
                 row.Progress = row.IsReady ? 1 : 0;
             }
             var storage = await Task.Run(() => _models.InspectAsync());
-            _viewModel.ModelStorageStatus = unchecked($"{storage.Sum(item => item.Bytes) / 1_000_000_000d:0.##} GB of model files · {storage.Count} stored entries. This is disk file size, not RAM.");
+            _viewModel.ModelStorageStatus = $"{storage.Sum(item => item.Bytes) / 1_000_000_000d:0.##} GB of model files · {storage.Count} stored entries. This is disk file size, not RAM.";
         }
         catch (Exception exception) { _viewModel.ModelStorageStatus = "Storage could not be checked: " + exception.Message; }
     }
