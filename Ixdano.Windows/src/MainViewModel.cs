@@ -503,13 +503,13 @@ internal sealed partial class MainViewModel : ObservableValue
     public bool IsDownloading
     {
         get => _isDownloading;
-        set { if (Set(ref _isDownloading, value)) { RefreshState(); Changed(nameof(CanCancelDownload)); Changed(nameof(CanBeginAnalysis)); Changed(nameof(BusyButtonVisibility)); Changed(nameof(ReadyButtonVisibility)); Changed(nameof(CancelVisibility)); } }
+        set { if (Set(ref _isDownloading, value)) { RefreshState(); Changed(nameof(CanCancelDownload)); Changed(nameof(CanBeginAnalysis)); Changed(nameof(PrepareButtonVisibility)); Changed(nameof(PreparingButtonVisibility)); Changed(nameof(CancelVisibility)); } }
     }
     public bool CanCancelDownload => IsDownloading;
     /// <summary>"Prepare selected" shows while no download runs; "Preparing…", Cancel and the progress bar while one runs.</summary>
-    public Visibility BusyButtonVisibility => IsDownloading ? Visibility.Collapsed : Visibility.Visible;
-    public Visibility ReadyButtonVisibility => IsDownloading ? Visibility.Visible : Visibility.Collapsed;
-    public Visibility CancelVisibility => ReadyButtonVisibility;
+    public Visibility PrepareButtonVisibility => IsDownloading ? Visibility.Collapsed : Visibility.Visible;
+    public Visibility PreparingButtonVisibility => IsDownloading ? Visibility.Visible : Visibility.Collapsed;
+    public Visibility CancelVisibility => PreparingButtonVisibility;
     public string DownloadStatus { get => _downloadStatus; set => Set(ref _downloadStatus, value); }
     public string ModelStorageStatus { get => _modelStorageStatus; set => Set(ref _modelStorageStatus, value); }
     public string HistoryQuery { get => _historyQuery; set => Set(ref _historyQuery, value); }
