@@ -514,8 +514,8 @@ internal sealed partial class MainViewModel : ObservableValue
     public string ModelStorageStatus { get => _modelStorageStatus; set => Set(ref _modelStorageStatus, value); }
     public string HistoryQuery { get => _historyQuery; set => Set(ref _historyQuery, value); }
     public SavedConversation? SelectedConversation
-    { get => _selectedConversation; set { if (Set(ref _selectedConversation, value)) Changed(nameof(CanMutateHistory)); } }
-    public bool CanMutateHistory => SelectedConversation is not null;
+    { get => _selectedConversation; set { if (Set(ref _selectedConversation, value)) Changed(nameof(HasSelectedConversation)); } }
+    public bool HasSelectedConversation => SelectedConversation is not null;
     public bool HasConversations => Conversations.Count > 0;
     /// <summary>How many conversations the list holds, or why it holds none.</summary>
     public string HistoryStatus => HasConversations
@@ -534,8 +534,8 @@ internal sealed partial class MainViewModel : ObservableValue
     /// <summary>
     /// Busy analysis locks model management and library edits but not recording.
     /// </summary>
-    public bool AnalysisBusy { get => _analysisBusy; set { if (Set(ref _analysisBusy, value)) { Changed(nameof(CanManageModels)); Changed(nameof(CanEditLibrary)); Changed(nameof(CanMutateAnalysis)); Changed(nameof(AnalysisProgressVisibility)); } } }
-    public bool CanMutateAnalysis => AnalysisBusy;
+    public bool AnalysisBusy { get => _analysisBusy; set { if (Set(ref _analysisBusy, value)) { Changed(nameof(CanManageModels)); Changed(nameof(CanEditLibrary)); Changed(nameof(CanCancelAnalysis)); Changed(nameof(AnalysisProgressVisibility)); } } }
+    public bool CanCancelAnalysis => AnalysisBusy;
     public Visibility AnalysisProgressVisibility => AnalysisBusy ? Visibility.Visible : Visibility.Collapsed;
     public bool CanManageModels => CanConfigure && !AnalysisBusy;
     /// <summary>
