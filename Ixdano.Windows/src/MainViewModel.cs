@@ -353,6 +353,13 @@ internal sealed partial class MainViewModel : ObservableValue
 
     public bool LocalSpeechEngineSelected { get => SpeechEngine == "local"; set { if (value) SpeechEngine = "local"; } }
     public bool OpenAiSpeechEngineSelected { get => SpeechEngine == "openai"; set { if (value) SpeechEngine = "openai"; } }
+    /// <summary>The Cloud tab's terms panel: what OpenAI transcription sends, as the recognizer does it.</summary>
+    public string CloudPrivacyText => "Audio leaves this PC only while a recording runs with OpenAI Live cloud selected.";
+    public string CloudPrivacyDetails =>
+        "With OpenAI Live cloud selected, a recording streams the captured system audio to OpenAI's realtime " +
+        "transcription service over an encrypted WebSocket, signed in with your API key, and receives the caption " +
+        "text back. OpenAI's terms and data policies apply to that audio. Translation, speaker labels, meeting notes " +
+        "and the context library run on this PC with either engine.";
 
     public bool UseCustomSpeechModel
     {
