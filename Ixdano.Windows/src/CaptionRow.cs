@@ -1,6 +1,5 @@
 /*
- * Supplies bindable view models for the main window: a change-notification base, simple device and
- * language choices, and a caption row. A CaptionRow wraps one CaptionUpdate and exposes display
+ * The main window's bindable caption row. A CaptionRow wraps one CaptionUpdate and exposes display
  * properties derived from it. Update, RenameSpeaker and SetTranslation replace its state and raise
  * change events for the affected properties so that bindings refresh.
  */
